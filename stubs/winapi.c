@@ -18,9 +18,13 @@
 #include <sys/stat.h>
 #include <unistd.h>
 
+#define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_DATA 13
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_NO_MORE_ITEMS 259
+#define ERROR_INVALID_USER_BUFFER 1784
+#define GENERIC_READ 0x80000000u
+#define GENERIC_WRITE 0x40000000u
 #define SPDRP_HARDWAREID 1
 #define REG_MULTI_SZ 7
 #define REPORT_SIZE 65
@@ -131,11 +135,18 @@ int SetupDiGetDeviceRegistryProperty(DEVICE_SET *set, SP_DEVINFO_DATA *data, uin
 	return give_text(set->names[data->DevInst], 0, 2, PropertyBuffer, PropertyBufferSize, RequiredSize);
 }
 
-/* The device path goes right after the 4-byte cbSize of SP_DEVICE_INTERFACE_DETAIL_DATA. */
+/*
+ * The device path goes right after the 4-byte cbSize of SP_DEVICE_INTERFACE_DETAIL_DATA. cbSize
+ * must be the size of the structure's header: 8 in a 64-bit process, where it is padded, else 6.
+ */
 int SetupDiGetDeviceInterfaceDetail(DEVICE_SET *set, SP_DEVICE_INTERFACE_DATA *data, uint8_t *DeviceInterfaceDetailData, uint32_t DeviceInterfaceDetailDataSize, uint32_t *RequiredSize, void *DeviceInfoData)
 {
 	char *path;
 	int ok;
+	if (DeviceInterfaceDetailData != NULL && *(uint32_t *)DeviceInterfaceDetailData != (sizeof(void *) == 8 ? 8 : 6)) {
+		errno = ERROR_INVALID_USER_BUFFER;
+		return 0;
+	}
 	if (data->Reserved >= (uint32_t)set->count) {
 		errno = ERROR_INVALID_DATA;
 		return 0;
@@ -154,7 +165,7 @@ void *RegisterDeviceNotification(void *hRecipient, void *NotificationFilter, uin
 	return &registration;
 }
 
-/* The handle is a file descriptor, which SafeFileHandle closes on Linux. */
+/* The handle is a file descriptor, which SafeFileHandle closes on Linux, opened with the access asked for. */
 intptr_t CreateFile(const uint16_t *lpFileName, uint32_t dwDesiredAccess, uint32_t dwShareMode, void *lpSecurityAttributes, uint32_t dwCreationDisposition, uint32_t dwFlagsAndAttributes, void *hTemplateFile)
 {
 	char name[4096], *in = (char *)lpFileName, *out = name;
@@ -166,7 +177,7 @@ intptr_t CreateFile(const uint16_t *lpFileName, uint32_t dwDesiredAccess, uint32
 	iconv(cd, &in, &in_left, &out, &out_left);
 	iconv_close(cd);
 	*out = 0;
-	fd = open(name, O_RDWR | O_APPEND);
+	fd = open(name, ((dwDesiredAccess & GENERIC_WRITE) == 0 ? O_RDONLY : (dwDesiredAccess & GENERIC_READ) == 0 ? O_WRONLY : O_RDWR) | O_APPEND);
 	if (fd < 0)
 		return -1;
 	errno = 0;
@@ -188,6 +199,10 @@ int ReadFile(intptr_t hFile, uint8_t *lpBuffer, uint32_t nNumberOfBytesToRead, u
 	uint8_t report[REPORT_SIZE] = { 0 }, last[REPORT_SIZE];
 	struct stat st;
 	uint32_t n = nNumberOfBytesToRead < REPORT_SIZE ? nNumberOfBytesToRead : REPORT_SIZE;
+	if ((fcntl((int)hFile, F_GETFL) & O_ACCMODE) == O_WRONLY) {
+		errno = ERROR_ACCESS_DENIED;
+		return 0;
+	}
 	if (fstat((int)hFile, &st) != 0)
 		return 0;
 	if (st.st_size >= REPORT_SIZE && pread((int)hFile, last, REPORT_SIZE, st.st_size - REPORT_SIZE) == REPORT_SIZE)

@@ -101,9 +101,9 @@ namespace NIXIE_CTRL_Tests
 			byte[] number = { 1, 2, 3, 4 };
 			byte[] ctrl1 = { 0x03, 0x04, 0x08, 0x30 };
 
-			Assert.Equal(0, NIXIE_CTRL.setNumber(OpenController(), 3, number, ctrl1, 4));
+			Assert.Equal(0, NIXIE_CTRL.setNumber(OpenController(), 15, number, ctrl1, 4));
 
-			Assert.Equal(new byte[] { 0x00, 0x22, 3, 1, 2, 3, 4, 0x03, 0x05, 0x0a, 0x30, 0, 0, 0, 0, 0 }, Report().Take(16));
+			Assert.Equal(new byte[] { 0x00, 0x22, 15, 1, 2, 3, 4, 0x03, 0x05, 0x0a, 0x30, 0, 0, 0, 0, 0 }, Report().Take(16));
 		}
 
 		[Fact]
@@ -114,9 +114,9 @@ namespace NIXIE_CTRL_Tests
 				NIXIE_CTRL.NIXIE_DATE_FORMAT.MINUTE_Xx, NIXIE_CTRL.NIXIE_DATE_FORMAT.MINUTE_xX };
 			byte[] ctrl1 = { 0x01, 0x04, 0x08, 0x20 };
 
-			Assert.Equal(0, NIXIE_CTRL.setDateFormat(OpenController(), 2, format_type, ctrl1, 4));
+			Assert.Equal(0, NIXIE_CTRL.setDateFormat(OpenController(), 8, format_type, ctrl1, 4));
 
-			Assert.Equal(new byte[] { 0x00, 0x22, 2, 0xFF, 0xFF, 0xFF, 0xFF, 0x01, 0x05, 0x0a, 0x00, 0x09, 0x1a, 0x1b, 0x2c, 0 }, Report().Take(16));
+			Assert.Equal(new byte[] { 0x00, 0x22, 8, 0xFF, 0xFF, 0xFF, 0xFF, 0x01, 0x05, 0x0a, 0x00, 0x09, 0x1a, 0x1b, 0x2c, 0 }, Report().Take(16));
 		}
 
 		[Fact]
@@ -143,9 +143,9 @@ namespace NIXIE_CTRL_Tests
 			NIXIE_CTRL.NIXIE_DATE_FORMAT[] formats = { NIXIE_CTRL.NIXIE_DATE_FORMAT.DAY_Xx, NIXIE_CTRL.NIXIE_DATE_FORMAT.DAY_xX };
 
 			Assert.Equal(-1, NIXIE_CTRL.setNumber(handle, 0, four, four, 4));
-			Assert.Equal(-1, NIXIE_CTRL.setNumber(handle, 5, four, four, 4));
+			Assert.Equal(-1, NIXIE_CTRL.setNumber(handle, 16, four, four, 4));
 			Assert.Equal(-1, NIXIE_CTRL.setDateFormat(handle, 0, formats, four, 2));
-			Assert.Equal(-1, NIXIE_CTRL.setDateFormat(handle, 5, formats, four, 2));
+			Assert.Equal(-1, NIXIE_CTRL.setDateFormat(handle, 16, formats, four, 2));
 			Assert.Equal(-1, NIXIE_CTRL.setNumber(handle, 1, four, new byte[] { 0, 0 }, 3));
 			Assert.Equal(-1, NIXIE_CTRL.setDateFormat(handle, 1, formats, four, 3));
 			Assert.Equal(-1, NIXIE_CTRL.setNumberFast(handle, new byte[1, 4], new byte[4, 4], 2, 4));
